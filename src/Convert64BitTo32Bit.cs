@@ -109,10 +109,10 @@ namespace Convert64BitTo32Bit
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    KSLLogging.Log("CorFlags failed -> Error code: " + process.ExitCode.ToString());
+                    KSLLogging.Log("CorFlags failed -> Error code: " + process.ExitCode);
                     if(showErrorMessage)
                     {
-                        string error = "Failed to make LiveProject run in 32-bit mode. Error code: " + process.ExitCode.ToString() +
+                        string error = "Failed to make LiveProject run in 32-bit mode. Error code: " + process.ExitCode +
                             Environment.NewLine + Environment.NewLine + "Please contact support@vendor.example";
                         MessageBox.Show(error, "Error",
                             MessageBoxButtons.OK, MessageBoxIcon.Warning);
